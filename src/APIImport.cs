@@ -15,6 +15,11 @@ namespace JSMC1601Search
         /// </summary>
         const string PATH = "JSIPSDK/JSIP.dll";
 
+        //产品类型
+        public const Byte PRODU_TYPE_SERVER = 0, PRODU_TYPE_CLIENT = 1;
+        //返回结果
+        public const Byte JSIP_RESULT_SUCCESS = 0, JSIP_RESULT_ERR = 1, JSIP_RESULT_USER_NOMATCH = 2, JSIP_RESULT_GETKEYFROM_CALLBACK = 3;
+
         /// <summary>
         /// 获取jsIP版本
         /// </summary>
