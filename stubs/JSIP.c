@@ -143,8 +143,9 @@ static uint8_t sendPkt(int id, Head *h, uint16_t tag, uint32_t len, const void *
 }
 
 static void ask(const char *what, StrCb cb) {
-  char *v = cb ? cb() : NULL;
-  if (cb) lg(0, "%s %s", what, v);
+  if (!cb) return;
+  char *v = cb();
+  lg(0, "%s %s", what, v);
   free(v);
 }
 
