@@ -10,8 +10,7 @@ namespace JSMC1601Search
     public class APIImport
     {
         /// <summary>
-        /// Relative path, so the library is found relative to the process working directory, not
-        /// necessarily the executable folder.
+        /// Relative path: looked up beside the assembly first, then in the process working directory.
         /// </summary>
         const string PATH = "JSIPSDK/JSIP.dll";
 
