@@ -140,7 +140,7 @@ namespace JSMC1601Search
       [DllImport(PATH, CallingConvention = CallingConvention.Cdecl)]
       public static extern void jsIP_SetCompleteLog(bool bCompleteLog);//调用完整的日志输出过程
 
-                                                                       //注册监听和连接通知回调函数
+      //注册监听和连接通知回调函数
       [DllImport(PATH, CallingConvention = CallingConvention.Cdecl)]
       public static extern void jsIP_RegisterConnectionNotify(jsIP_ConnectionNotify cb);
       /// <summary>
