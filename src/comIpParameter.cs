@@ -9,7 +9,7 @@ namespace JSMC1601Search
   public class comIpParameter
   {
     /// <summary>
-    /// Integer type code whose meaning the shown code does not define.
+    /// Integer type code; this project does not define its values.
     /// </summary>
     public int type { get; set; }
     public string mac { get; set; }
